@@ -305,7 +305,9 @@ namespace Collect
         {
             var socketEx = ex as SocketException ?? (ex.InnerException as SocketException);
             if (socketEx != null)
-                return socketEx.SocketErrorCode == SocketError.TimedOut || socketEx.ErrorCode == 10060;
+                // Mono reports a read timeout as WouldBlock (10035) instead of TimedOut (10060).
+                return socketEx.SocketErrorCode == SocketError.TimedOut || socketEx.ErrorCode == 10060
+                    || socketEx.SocketErrorCode == SocketError.WouldBlock;
             // A bare IOException with no inner exception counts as a timeout only when its message
             // says so; anything else is rethrown by the reader loop.
             return ex is IOException && ex.InnerException == null && ex.Message.IndexOf("timed out", StringComparison.OrdinalIgnoreCase) >= 0;
