@@ -562,7 +562,11 @@ namespace Collect
             catch { }
             // A GUI executable has no console, so output only appears when it can attach to the
             // console of the process that started it.
-            if (AttachConsole(AttachParentProcess))
+            // Mono has no AttachConsole entry point; there the process already writes to its console.
+            bool attached;
+            try { attached = AttachConsole(AttachParentProcess); }
+            catch (EntryPointNotFoundException) { attached = true; }
+            if (attached)
             {
                 Console.WriteLine(text);
             }
