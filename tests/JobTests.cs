@@ -263,6 +263,39 @@ namespace Collect.Tests
             }
         }
 
+        // Job 11: closing while capturing asks first; answering No keeps the window and the capture.
+        [Fact]
+        public void CloseWhileCapturingAsksFirst()
+        {
+            MainForm form = Open("", "--demo");
+            string caption = null;
+            Timer answer = new Timer { Interval = 50 };
+            answer.Tick += delegate
+            {
+                foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList())
+                {
+                    caption = open.Text;
+                    All(open).OfType<Button>().Single(b => b.Text == "否" || b.Text == "No").PerformClick();
+                }
+            };
+            try
+            {
+                WaveformView view = One<WaveformView>(form);
+                answer.Start();
+                form.Close();
+                answer.Stop();
+                Assert.Equal("正在采集", caption);
+                Assert.False(form.IsDisposed);
+                long total = view.Buffer.TotalSamples;
+                Assert.True(Pump(() => view.Buffer.TotalSamples > total));
+            }
+            finally
+            {
+                answer.Dispose();
+                Shut(form);
+            }
+        }
+
         // Job 13: the built-in self-test passes.
         [Fact]
         public void SelfTestPasses()
