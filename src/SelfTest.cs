@@ -727,7 +727,7 @@ namespace Collect
             report.AppendLine();
         }
 
-        private static short[] MakePattern(int seed)
+        internal static short[] MakePattern(int seed)
         {
             // 每个包 1024 帧 * 3 通道；让每个数都带包内下标，切分串话在数值上立刻暴露出来
             short[] data = new short[3072];
@@ -916,7 +916,7 @@ namespace Collect
             Check(report, ref failures, "stop returns quickly when the device sends nothing", ok, error);
         }
 
-        private static byte[] BuildPacket(uint packetNumber, bool last, short[] samples, bool corruptCrc)
+        internal static byte[] BuildPacket(uint packetNumber, bool last, short[] samples, bool corruptCrc)
         {
             byte[] packet = new byte[6164];
             // Packet layout as built here, all little-endian: header at 0, packet number at 4,

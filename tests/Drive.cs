@@ -79,26 +79,6 @@ namespace Collect.Tests
         /// <summary>A counter of the status strip, e.g. "包" or "CRC错误".</summary>
         public static long Counter(Form form, string name) =>
             long.Parse(Regex.Match(One<StatusStrip>(form).Items[1].Text, Regex.Escape(name) + @": (\d+)").Groups[1].Value);
-
-        public static short[] Pattern(int seed)
-        {
-            short[] samples = new short[AccProtocol.PayloadShorts];
-            for (int k = 0; k < samples.Length; k++) samples[k] = (short)(k * 7 - seed * 1000);
-            return samples;
-        }
-
-        public static byte[] Packet(uint number, short[] samples, bool last = false, bool badCrc = false)
-        {
-            byte[] packet = new byte[AccProtocol.PacketSize];
-            BitConverter.GetBytes(AccProtocol.HeaderTag).CopyTo(packet, 0);
-            BitConverter.GetBytes(number).CopyTo(packet, 4);
-            BitConverter.GetBytes((uint)AccProtocol.PayloadBytes).CopyTo(packet, 8);
-            Buffer.BlockCopy(samples, 0, packet, AccProtocol.PayloadOffset, AccProtocol.PayloadBytes);
-            uint crc = AccProtocol.Crc32(packet, 0, AccProtocol.CrcOffset) ^ (badCrc ? 1u : 0u);
-            BitConverter.GetBytes(crc).CopyTo(packet, AccProtocol.CrcOffset);
-            BitConverter.GetBytes(last ? AccProtocol.TailTagEnd : AccProtocol.TailTagNormal).CopyTo(packet, AccProtocol.PacketSize - 4);
-            return packet;
-        }
     }
 
     /// <summary>

@@ -20,9 +20,9 @@ namespace Collect.Tests
         [Fact]
         public void CommandLineCaptureRecordsEveryFrameSent()
         {
-            short[][] sent = { Pattern(1), Pattern(2), Pattern(3) };
+            short[][] sent = { SelfTest.MakePattern(1), SelfTest.MakePattern(2), SelfTest.MakePattern(3) };
             string csv = TempCsv();
-            using (LoopbackDevice device = new LoopbackDevice(new[] { Packet(1, sent[0]), Packet(2, sent[1]), Packet(3, sent[2], last: true) }))
+            using (LoopbackDevice device = new LoopbackDevice(new[] { SelfTest.BuildPacket(1, false, sent[0], false), SelfTest.BuildPacket(2, false, sent[1], false), SelfTest.BuildPacket(3, true, sent[2], false) }))
             {
                 MainForm form = Open("port=" + device.Port, "127.0.0.1", "1", csv);
                 try
@@ -48,7 +48,7 @@ namespace Collect.Tests
         {
             byte[] junk = new byte[104];
             for (int i = 0; i < 4; i++) junk[i] = 0xFE;
-            using (LoopbackDevice device = new LoopbackDevice(new[] { junk, Packet(1, Pattern(1)), Packet(2, Pattern(2), badCrc: true), Packet(4, Pattern(4), last: true) }))
+            using (LoopbackDevice device = new LoopbackDevice(new[] { junk, SelfTest.BuildPacket(1, false, SelfTest.MakePattern(1), false), SelfTest.BuildPacket(2, false, SelfTest.MakePattern(2), true), SelfTest.BuildPacket(4, true, SelfTest.MakePattern(4), false) }))
             {
                 MainForm form = Open("port=" + device.Port, "127.0.0.1", "1");
                 try
@@ -70,8 +70,8 @@ namespace Collect.Tests
         public void StopKeepsTheDevicesTail()
         {
             string csv = TempCsv();
-            byte[][] tail = { Packet(3, Pattern(3)), Packet(4, Pattern(4)), Packet(5, Pattern(5), last: true) };
-            using (LoopbackDevice device = new LoopbackDevice(new[] { Packet(1, Pattern(1)), Packet(2, Pattern(2)) }, tail))
+            byte[][] tail = { SelfTest.BuildPacket(3, false, SelfTest.MakePattern(3), false), SelfTest.BuildPacket(4, false, SelfTest.MakePattern(4), false), SelfTest.BuildPacket(5, true, SelfTest.MakePattern(5), false) };
+            using (LoopbackDevice device = new LoopbackDevice(new[] { SelfTest.BuildPacket(1, false, SelfTest.MakePattern(1), false), SelfTest.BuildPacket(2, false, SelfTest.MakePattern(2), false) }, tail))
             {
                 MainForm form = Open("port=" + device.Port, "127.0.0.1", "0", csv);
                 try
@@ -95,8 +95,8 @@ namespace Collect.Tests
         public void DetailedCsvInGScalesTheValues()
         {
             string csv = TempCsv();
-            short[] samples = Pattern(1);
-            using (LoopbackDevice device = new LoopbackDevice(new[] { Packet(1, samples, last: true) }))
+            short[] samples = SelfTest.MakePattern(1);
+            using (LoopbackDevice device = new LoopbackDevice(new[] { SelfTest.BuildPacket(1, true, samples, false) }))
             {
                 MainForm form = Open("port=" + device.Port + "\ncsvFormat=1\nunit=1\nrangeG=8", "127.0.0.1", "1", csv);
                 try
