@@ -81,16 +81,24 @@ namespace Collect
             if (_disposed || interleaved == null)
                 return;
             // TryAdd without a timeout returns at once when the queue is full.
-            if (!_queue.TryAdd(interleaved))
-                Interlocked.Increment(ref _dropped);
+            try
+            {
+                if (!_queue.TryAdd(interleaved))
+                    Interlocked.Increment(ref _dropped);
+            }
+            catch (InvalidOperationException)
+            {
+                // Stop or Dispose ran after the check above; the packet is ignored like one that
+                // arrives after it. ObjectDisposedException is an InvalidOperationException.
+            }
         }
 
         public void Stop()
         {
             if (_disposed)
                 return;
-            // Enqueue checks this flag before adding, so no add is attempted on a completed queue
-            // in the normal path.
+            // Enqueue checks this flag before adding; an add that slips past it onto the completed
+            // queue is caught there.
             _disposed = true;
             try
             {

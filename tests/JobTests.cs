@@ -42,6 +42,31 @@ namespace Collect.Tests
             File.Delete(csv);
         }
 
+        // Jobs 3, 9: a stop that lands while the reader thread is handing the recorder a packet does not throw on that thread.
+        [Fact]
+        public void RecorderStopWhileEnqueuingDoesNotThrow()
+        {
+            for (int run = 0; run < 200; run++)
+            {
+                string csv = TempCsv();
+                CsvRecorder recorder = new CsvRecorder(csv, CsvFormat.Simple, SampleUnit.Raw, 1.0, 4000);
+                Exception error = null;
+                var done = new System.Threading.ManualResetEventSlim();
+                var reader = new System.Threading.Thread(() =>
+                {
+                    try { while (!done.IsSet) recorder.Enqueue(new short[3]); }
+                    catch (Exception ex) { error = ex; }
+                });
+                reader.Start();
+                Assert.True(Pump(() => recorder.LinesWritten > 0));
+                recorder.Dispose();
+                done.Set();
+                reader.Join();
+                File.Delete(csv);
+                Assert.Null(error);
+            }
+        }
+
         // Job 2's counters: junk with a false header before the first packet, a CRC error, a gap in the numbers.
         [Fact]
         public void CountersShowCrcErrorsGapsAndLostBytes()
