@@ -46,6 +46,8 @@ namespace Collect
         // ---- runtime state ----
         private readonly WaveformBuffer _buffer = new WaveformBuffer(200000);
         private CaptureClient _client;
+        // Stats of the last stopped client, so the counters keep its error totals after 停止.
+        private CaptureStats _lastStats;
         private CsvRecorder _recorder;
         private SettingsStore _settings;
         private System.Windows.Forms.Timer _uiTimer;
@@ -824,6 +826,7 @@ namespace Collect
             _spectrum.Update(true);
             _packets = 0;
             _totalFrames = 0;
+            _lastStats = null;
             _rateSamples = 0;
             _rate = 0;
             _rateWatch.Restart();
@@ -896,8 +899,13 @@ namespace Collect
                 }
                 CaptureClient client = _client;
                 // The field is cleared before draining, so IsCapturing relies on _stopInProgress
-                // during the wait and the UI timer stops reading live stats from this client.
+                // during the wait and the UI timer stops reading the device state from this client;
+                // the counters go on reading its stats through _lastStats.
                 _client = null;
+                if (client != null)
+                {
+                    _lastStats = client.Stats;
+                }
                 long drained = 0;
                 bool drainTimeout = false;
                 if (client != null && waitForDrain && client.IsRunning)
@@ -1163,9 +1171,9 @@ namespace Collect
             }
             CaptureClient client = _client;
             long crc = 0, gaps = 0, lost = 0;
-            if (client != null)
+            CaptureStats stats = (client != null) ? client.Stats : _lastStats;
+            if (stats != null)
             {
-                CaptureStats stats = client.Stats;
                 crc = stats.CrcErrors;
                 gaps = stats.PkGaps;
                 lost = stats.LostBytes;
