@@ -312,8 +312,11 @@ namespace Collect
                 double value = yMax - (yMax - yMin) * i / yColumns;
                 string label = FormatValue(value);
                 var size = g.MeasureString(label, LegendFont);
-                g.DrawString(label, LegendFont, new SolidBrush(AxisColor),
-                    plot.Left - 6 - size.Width, py - size.Height / 2f);
+                using (var brush = new SolidBrush(AxisColor))
+                {
+                    g.DrawString(label, LegendFont, brush,
+                        plot.Left - 6 - size.Width, py - size.Height / 2f);
+                }
             }
 
             // The time axis spans the configured window, not the sample count actually available.
@@ -338,8 +341,11 @@ namespace Collect
                 g.DrawLine(GridPen, px, plot.Top, px, plot.Bottom - 1);
                 string label = FormatSeconds(t);
                 var size = g.MeasureString(label, LegendFont);
-                g.DrawString(label, LegendFont, new SolidBrush(AxisColor),
-                    px - size.Width / 2f, plot.Bottom + 2);
+                using (var brush = new SolidBrush(AxisColor))
+                {
+                    g.DrawString(label, LegendFont, brush,
+                        px - size.Width / 2f, plot.Bottom + 2);
+                }
             }
         }
 
@@ -441,8 +447,11 @@ namespace Collect
                     text = string.Format("{0}: --", ChannelNames[c]);
                 }
                 g.DrawLine(TracePens[c], x, y + 7, x + 18, y + 7);
-                g.DrawString(text, LegendFont, new SolidBrush(_visible[c] ? TextColor : GridColor),
-                    x + 23, y);
+                using (var brush = new SolidBrush(_visible[c] ? TextColor : GridColor))
+                {
+                    g.DrawString(text, LegendFont, brush,
+                        x + 23, y);
+                }
                 x += 23 + (int)g.MeasureString(text, LegendFont).Width + 18;
             }
             if (RemoveDc)
@@ -451,8 +460,11 @@ namespace Collect
                     FormatValue(_dcMean[0] * scale), FormatValue(_dcMean[1] * scale),
                     FormatValue(_dcMean[2] * scale));
                 var size = g.MeasureString(dcText, LegendFont);
-                g.DrawString(dcText, LegendFont, new SolidBrush(WarnColor),
-                    plot.Right - size.Width - 6, plot.Top + 4);
+                using (var brush = new SolidBrush(WarnColor))
+                {
+                    g.DrawString(dcText, LegendFont, brush,
+                        plot.Right - size.Width - 6, plot.Top + 4);
+                }
             }
         }
 
@@ -478,9 +490,10 @@ namespace Collect
                 }
             }
             using (var font = new Font("Microsoft YaHei", 10f))
+            using (var brush = new SolidBrush(WarnColor))
             {
                 var size = g.MeasureString(text, font);
-                g.DrawString(text, font, new SolidBrush(WarnColor),
+                g.DrawString(text, font, brush,
                     plot.Left + (plot.Width - size.Width) / 2f,
                     plot.Top + (plot.Height - size.Height) / 2f);
             }
