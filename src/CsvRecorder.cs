@@ -52,6 +52,9 @@ namespace Collect
         private long _lines;
         private long _dropped;
         private volatile bool _disposed;
+        // Enqueue checks the flag and adds under this lock, so Stop cannot complete the queue, nor
+        // Dispose dispose it, in between.
+        private readonly object _sync = new object();
 
         public CsvRecorder(string path, CsvFormat format, SampleUnit unit, double scale, int sampleRate)
         {
@@ -78,28 +81,26 @@ namespace Collect
         /// <summary>Called from the network thread. Never blocks on disk.</summary>
         public void Enqueue(short[] interleaved)
         {
-            if (_disposed || interleaved == null)
-                return;
-            // TryAdd without a timeout returns at once when the queue is full.
-            try
+            lock (_sync)
             {
+                if (_disposed || interleaved == null)
+                    return;
+                // TryAdd without a timeout returns at once when the queue is full.
                 if (!_queue.TryAdd(interleaved))
                     Interlocked.Increment(ref _dropped);
-            }
-            catch (InvalidOperationException)
-            {
-                // Stop or Dispose ran after the check above; the packet is ignored like one that
-                // arrives after it. ObjectDisposedException is an InvalidOperationException.
             }
         }
 
         public void Stop()
         {
-            if (_disposed)
-                return;
-            // Enqueue checks this flag before adding; an add that slips past it onto the completed
-            // queue is caught there.
-            _disposed = true;
+            lock (_sync)
+            {
+                if (_disposed)
+                    return;
+                // Enqueue checks this flag under the same lock before adding, so no add is
+                // attempted on a completed queue.
+                _disposed = true;
+            }
             try
             {
                 _queue.CompleteAdding();
