@@ -117,7 +117,7 @@ namespace Collect.Tests
                         string command = Encoding.ASCII.GetString(input, 0, n);
                         lock (_commands) _commands.Add(command.Trim());
                         bool stop = command.StartsWith("stop", StringComparison.Ordinal);
-                        if (stop) Thread.Sleep(300);
+                        if (stop) Thread.Sleep(50);
                         foreach (byte[] data in stop ? onStop : onStart)
                         {
                             stream.Write(data, 0, data.Length);

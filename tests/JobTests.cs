@@ -101,7 +101,9 @@ namespace Collect.Tests
                 MainForm form = Open("port=" + device.Port, "127.0.0.1", "0", csv);
                 try
                 {
-                    Assert.True(Pump(() => Counter(form, "包") == 2));
+                    // The buffer shows the packets before the counters label does: the drain ends
+                    // once the line has been quiet 800 ms, so 停止 comes soon after packet 2.
+                    Assert.True(Pump(() => One<WaveformView>(form).Buffer.TotalSamples == 2 * 1024));
                     Click(form, "停止");
                     Assert.Equal("start 0 0|stop", device.Commands);
                     Assert.Contains("发出 stop 后再收到 3 个数据包", Status(form));
