@@ -82,7 +82,7 @@ namespace Collect
                 _stats = new CaptureStats();
             // Gap tracking restarts with each capture so the first packet of a new run is not
             // compared against the last one of the previous run.
-            _lastPackets = 0;
+            _lastPacketNumber = 0;
 
             _thread = new Thread(Run);
             _thread.IsBackground = true;
@@ -172,7 +172,7 @@ namespace Collect
                 client.NoDelay = true;
                 // Large receive buffer so bursts during the drain are held by the socket while the
                 // loop parses.
-                client.ReceiveBufferSize = 98624;
+                client.ReceiveBufferSize = 16 * AccProtocol.PacketSize;
                 _client = client;
 
                 var connectResult = client.BeginConnect(_host, _port, null, null);
@@ -313,7 +313,7 @@ namespace Collect
             return ex is IOException && ex.InnerException == null && ex.Message.IndexOf("timed out", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        private uint _lastPackets;
+        private uint _lastPacketNumber;
 
         private void HandlePacket(AccPacket packet)
         {
@@ -328,18 +328,18 @@ namespace Collect
                 _stats.LastPacketUtc = DateTime.UtcNow;
 
                 uint nr = packet.PacketNumber;
-                // Packet number 1 restarts the sequence without counting a gap. With _lastPackets
-                // at 0 (fresh start) the first packet is also accepted whatever its number, e.g.
-                // 1, 2, 5 counts one gap and then expects 6.
+                // Packet number 1 restarts the sequence without counting a gap. With
+                // _lastPacketNumber at 0 (fresh start) the first packet is also accepted whatever
+                // its number, e.g. 1, 2, 5 counts one gap and then expects 6.
                 if (nr == 1)
-                    _lastPackets = 1;
-                else if (_lastPackets != 0 && nr != _lastPackets + 1)
+                    _lastPacketNumber = 1;
+                else if (_lastPacketNumber != 0 && nr != _lastPacketNumber + 1)
                 {
                     _stats.PkGaps++;
-                    _lastPackets = nr;
+                    _lastPacketNumber = nr;
                 }
                 else
-                    _lastPackets = nr;
+                    _lastPacketNumber = nr;
             }
 
             // Packets that fail CRC are still counted in the stats above but never reach
