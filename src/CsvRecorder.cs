@@ -139,7 +139,7 @@ namespace Collect
                     // A scale of 1.0 (within 1e-12) writes raw counts as integers instead of "F6"
                     // decimals.
                     bool isInteger = Math.Abs(_scale - 1.0) < 1e-12;
-                    var sync = Stopwatch.StartNew();
+                    var flushWatch = Stopwatch.StartNew();
 
                     foreach (short[] frame in _queue.GetConsumingEnumerable())
                     {
@@ -180,10 +180,10 @@ namespace Collect
 
                         // Flushes at most every 500 ms, checked after each packet, so the file can
                         // be read while recording without a flush per line.
-                        if (sync.ElapsedMilliseconds >= 500)
+                        if (flushWatch.ElapsedMilliseconds >= 500)
                         {
                             writer.Flush();
-                            sync.Restart();
+                            flushWatch.Restart();
                         }
                     }
 
