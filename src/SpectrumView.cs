@@ -363,7 +363,7 @@ namespace Collect
             if (currentStep <= 0) { currentStep = maxFrequency; }
             float lastLabelRight = float.MinValue;
             int tickCount = 0;
-            for (double f = 0; f <= maxFrequency + 1e-9 && tickCount < PadLeft; f += currentStep)
+            for (double f = 0; f <= maxFrequency + 1e-9 && tickCount < 64; f += currentStep)
             {
                 tickCount++;
                 // The last tick is snapped to maxFrequency so the Nyquist edge always gets a

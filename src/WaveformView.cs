@@ -197,7 +197,7 @@ namespace Collect
 
         private void EnsureBuffers(int plotWidth)
         {
-            int need = Math.Max(PadLeft, WindowSamples);
+            int need = Math.Max(64, WindowSamples);
             if (_x == null || _x.Length < need)
             {
                 _x = new float[need];
@@ -302,14 +302,14 @@ namespace Collect
 
         private void DrawGrid(Graphics g, Rectangle plot, double yMin, double yMax)
         {
-            const int yColumns = 4;
-            for (int i = 0; i <= yColumns; i++)
+            const int yDivisions = 4;
+            for (int i = 0; i <= yDivisions; i++)
             {
                 // Five horizontal lines with even spacing. Labels run from yMax at the top to yMin
                 // at the bottom.
-                int py = plot.Top + (int)Math.Round(i * (plot.Height - 1) / (double)yColumns);
+                int py = plot.Top + (int)Math.Round(i * (plot.Height - 1) / (double)yDivisions);
                 g.DrawLine(GridPen, plot.Left, py, plot.Right - 1, py);
-                double value = yMax - (yMax - yMin) * i / yColumns;
+                double value = yMax - (yMax - yMin) * i / yDivisions;
                 string label = FormatValue(value);
                 var size = g.MeasureString(label, LegendFont);
                 using (var brush = new SolidBrush(AxisColor))
