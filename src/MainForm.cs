@@ -432,7 +432,7 @@ namespace Collect
             switch (SelectedUnit())
             {
                 case SampleUnit.G: return SelectedRange();
-                case SampleUnit.Mps2: return SelectedRange() * 9.8105;
+                case SampleUnit.Mps2: return SelectedRange() * SampleUnits.Gravity;
                 // Raw counts use 32768 as full scale whatever range is selected, so the raw-unit
                 // band labels do not change when the range changes.
                 default: return 32768.0;
@@ -1086,9 +1086,9 @@ namespace Collect
         {
             // Each tick produces 1024 interleaved X,Y,Z frames. At 250 ms per tick that is about
             // 4096 frames per second, independent of the rate entered.
-            short[] block = new short[1024 * 3];
+            short[] block = new short[AccProtocol.PayloadShorts];
             double sampleRate = Math.Max(1, SelectedRate());
-            for (int i = 0; i < 1024; i++)
+            for (int i = 0; i < AccProtocol.SamplesPerPacket; i++)
             {
                 // Time comes from a running sample index, so the sine waves stay continuous across
                 // blocks. The index is not reset when a new capture starts.
@@ -1099,7 +1099,7 @@ namespace Collect
                 // visible to act on.
                 block[i * 3 + 2] = (short)(2000.0 + 180.0 * Math.Sin(2 * Math.PI * 2.0 * t));
             }
-            _demoSampleIndex += 1024;
+            _demoSampleIndex += AccProtocol.SamplesPerPacket;
             AccPacket packet = new AccPacket();
             packet.Samples = block;
             packet.CrcValid = true;
