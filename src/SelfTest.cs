@@ -44,7 +44,8 @@ namespace Collect
             report.AppendLine("----------------");
 
             // 1. 报文大小和 CRC-32
-            Check(report, ref failures, "packet layout (whole packet 6164 bytes, payload 3072 shorts)", true,
+            Check(report, ref failures, "packet layout (whole packet 6164 bytes, payload 3072 shorts)",
+                  AccProtocol.PacketSize == 6164 && AccProtocol.PayloadBytes == 6144 && AccProtocol.PayloadShorts == 3072,
                   "PacketSize=6164 PayloadBytes=6144 PayloadShorts=3072");
 
             byte[] crcVector = Encoding.ASCII.GetBytes("123456789");
@@ -69,19 +70,19 @@ namespace Collect
                                        });
             AccPacketParser parser = new AccPacketParser();
             List<AccPacket> seen = new List<AccPacket>();
-            int chunk = 0;
-            while (chunk < series.Length)
+            int offset = 0;
+            while (offset < series.Length)
             {
                 // 777 does not divide 6164, so chunk edges fall inside the header, payload and
                 // tail of different packets; the parser must keep partial state between Feed
                 // calls.
-                int n = Math.Min(777, series.Length - chunk);
+                int n = Math.Min(777, series.Length - offset);
                 // A fresh array per chunk means the parser cannot rely on seeing the same buffer
                 // again.
                 byte[] part = new byte[n];
-                Buffer.BlockCopy(series, chunk, part, 0, n);
+                Buffer.BlockCopy(series, offset, part, 0, n);
                 parser.Feed(part, n, seen);
-                chunk += n;
+                offset += n;
             }
             Check(report, ref failures, "parse 3 packets fed in 777-byte chunks",
                   seen.Count == 3 && seen[0].CrcValid && seen[1].CrcValid && seen[2].CrcValid,
@@ -94,7 +95,7 @@ namespace Collect
                   seen.Count == 3 && SamplesEqual(packet1, seen[0].Samples), "");
 
             List<AccPacket> bad = new List<AccPacket>();
-            new AccPacketParser().Feed(BuildPacket(1, false, MakePattern(9), true), 6164, bad);
+            new AccPacketParser().Feed(BuildPacket(1, false, MakePattern(9), true), AccProtocol.PacketSize, bad);
             Check(report, ref failures, "bad CRC detected", bad.Count == 1 && !bad[0].CrcValid, "count=" + bad.Count);
 
             // 失同步后应跳过垃圾数据重新找到下一包
@@ -132,10 +133,10 @@ namespace Collect
             {
                 // The newest 16 frames are the last 48 shorts of the second packet, so frame i's X
                 // value sits at second[3072 - 48 + i * 3].
-                int expectFrames = second.Length - 16 * 3;
+                int newestOffset = second.Length - 16 * 3;
                 for (int i = 0; i < 16 && bufferOk; i++)
                 {
-                    bufferOk = Math.Abs(outX[i] - second[expectFrames + i * 3 + 0]) < 0.001f;
+                    bufferOk = Math.Abs(outX[i] - second[newestOffset + i * 3 + 0]) < 0.001f;
                 }
             }
             Check(report, ref failures, "ring buffer returns the newest samples in order", bufferOk,
@@ -470,9 +471,9 @@ namespace Collect
                 spec.AutoScale = false;
                 spec.FixedYMin = 0;
                 spec.FixedYMax = 1000;
-                int topFixed01 = SpectrumTopPixel(spec, 900, 300);
+                int topFixed1000 = SpectrumTopPixel(spec, 900, 300);
                 spec.FixedYMax = 2000;
-                int topFixed02 = SpectrumTopPixel(spec, 900, 300);
+                int topFixed2000 = SpectrumTopPixel(spec, 900, 300);
 
                 spec.AutoScale = true;
                 spec.ResetRange();
@@ -481,19 +482,19 @@ namespace Collect
                 // 峰值 500 计数时各范围下预期的顶边行号
                 double expectSharedPlus1000 = 73.25;
                 double expectSharedPlus2000 = 104.875;
-                double expectFixedMI01 = 136.5;
-                double expectFixedMI02 = 199.75;
+                double expectFixed1000 = 136.5;
+                double expectFixed2000 = 199.75;
 
                 // Rows are allowed 4 pixels either way for anti-aliasing and line width.
                 axisOk = Math.Abs(topSharedPlus1000 - expectSharedPlus1000) <= 4 &&
                          Math.Abs(topSharedPlus2000 - expectSharedPlus2000) <= 4 &&
-                         Math.Abs(topFixed01 - expectFixedMI01) <= 4 &&
-                         Math.Abs(topFixed02 - expectFixedMI02) <= 4 &&
+                         Math.Abs(topFixed1000 - expectFixed1000) <= 4 &&
+                         Math.Abs(topFixed2000 - expectFixed2000) <= 4 &&
                          topAuto >= 0 && topAuto < 70;
                 axisError = "shared(±1000)=" + topSharedPlus1000 + "/" + expectSharedPlus1000.ToString("F0") +
                             " shared(±2000)=" + topSharedPlus2000 + "/" + expectSharedPlus2000.ToString("F0") +
-                            " fixed(0~1000)=" + topFixed01 + "/" + expectFixedMI01.ToString("F0") +
-                            " fixed(0~2000)=" + topFixed02 + "/" + expectFixedMI02.ToString("F0") +
+                            " fixed(0~1000)=" + topFixed1000 + "/" + expectFixed1000.ToString("F0") +
+                            " fixed(0~2000)=" + topFixed2000 + "/" + expectFixed2000.ToString("F0") +
                             " auto=" + topAuto;
             }
             catch (Exception ex)
@@ -730,7 +731,7 @@ namespace Collect
         internal static short[] MakePattern(int seed)
         {
             // 每个包 1024 帧 * 3 通道；让每个数都带包内下标，切分串话在数值上立刻暴露出来
-            short[] data = new short[3072];
+            short[] data = new short[AccProtocol.PayloadShorts];
             for (int k = 0; k < data.Length; k++)
             {
                 // k * 7 makes neighbouring values differ, and seed * 1000 makes each packet
@@ -780,8 +781,8 @@ namespace Collect
                                     started = true;
                                     for (uint p = 1; p <= 2; p++)
                                     {
-                                        byte[] packet0 = BuildPacket(p, false, MakePattern((int)p), false);
-                                        stream.Write(packet0, 0, packet0.Length);
+                                        byte[] packet = BuildPacket(p, false, MakePattern((int)p), false);
+                                        stream.Write(packet, 0, packet.Length);
                                     }
                                     stream.Flush();
                                 }
@@ -794,8 +795,8 @@ namespace Collect
                                     for (int i = 0; i < 3; i++)
                                     {
                                         uint p = (uint)(3 + i);
-                                        byte[] packet0 = BuildPacket(p, i == 2, MakePattern((int)p), false);
-                                        stream.Write(packet0, 0, packet0.Length);
+                                        byte[] packet = BuildPacket(p, i == 2, MakePattern((int)p), false);
+                                        stream.Write(packet, 0, packet.Length);
                                         stream.Flush();
                                         // Gaps between tail packets check that the client keeps
                                         // reading through short quiet periods during draining.
@@ -815,7 +816,7 @@ namespace Collect
                 CaptureClient client = new CaptureClient();
                 client.PacketReceived += delegate(AccPacket p)
                 {
-                    System.Threading.Interlocked.Increment(ref received);
+                    Interlocked.Increment(ref received);
                 };
                 client.Start("127.0.0.1", port, 3, 0);
 
@@ -918,28 +919,28 @@ namespace Collect
 
         internal static byte[] BuildPacket(uint packetNumber, bool last, short[] samples, bool corruptCrc)
         {
-            byte[] packet = new byte[6164];
+            byte[] packet = new byte[AccProtocol.PacketSize];
             // Packet layout as built here, all little-endian: header at 0, packet number at 4,
             // payload length 6144 at 8, 3072 shorts from 12, CRC-32 over bytes 0..6155 at 6156,
             // tail tag at 6160; 12 + 6144 + 4 + 4 = 6164.
-            WriteUInt32(packet, 0, 0xFEFEFEFEu);
+            WriteUInt32(packet, 0, AccProtocol.HeaderTag);
             WriteUInt32(packet, 4, packetNumber);
-            WriteUInt32(packet, 8, 6144u);
+            WriteUInt32(packet, 8, AccProtocol.PayloadBytes);
             for (int i = 0; i < samples.Length; i++)
             {
-                packet[12 + i * 2 + 0] = (byte)(samples[i] & 0xFF);
-                packet[12 + i * 2 + 1] = (byte)((samples[i] >> 8) & 0xFF);
+                packet[AccProtocol.PayloadOffset + i * 2 + 0] = (byte)(samples[i] & 0xFF);
+                packet[AccProtocol.PayloadOffset + i * 2 + 1] = (byte)((samples[i] >> 8) & 0xFF);
             }
             // The CRC covers header, packet number, length and payload but not its own field or
             // the tail tag, so the tail tag can change without changing the CRC.
-            uint crc = AccProtocol.Crc32(packet, 0, 6156);
+            uint crc = AccProtocol.Crc32(packet, 0, AccProtocol.CrcOffset);
             // Flipping the low byte after the CRC is computed leaves the payload intact, so only
             // the checksum comparison can flag this packet.
             if (corruptCrc) crc ^= 0xFF;
-            WriteUInt32(packet, 6156, crc);
+            WriteUInt32(packet, AccProtocol.CrcOffset, crc);
             // The tail tag marks the last packet; the parse and stop checks expect IsLastPacket
             // only on the packet built with last set.
-            WriteUInt32(packet, 6160, last ? 0x16161616u : 0x12121212u);
+            WriteUInt32(packet, AccProtocol.PacketSize - 4, last ? AccProtocol.TailTagEnd : AccProtocol.TailTagNormal);
             return packet;
         }
 
